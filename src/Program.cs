@@ -4,6 +4,19 @@ using System.IO;
 using System.Windows.Forms;
 
 namespace VoiceTextNow {
+    static class Program {
+        [STAThread]
+        static int Main(string[] args) {
+            if (args.Length == 2 && args[0] == "--test") return Tests.Run(args[1]);
+            if (args.Length == 2 && args[0] == "--offline-test") return OfflineTests.Run(args[1]);
+            WhisperEngine.CleanupOldClips();
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+            return 0;
+        }
+    }
+
     sealed class MainForm : Form {
         readonly bool previewOnly;
         readonly Label status, detail, preview, volumeText;
@@ -132,7 +145,7 @@ namespace VoiceTextNow {
                 ReleaseMicrophone("Microphone off");
                 tray.Dispose();
             };
-            Disposed += delegate { timer.Dispose(); chimes.Dispose(); logo.Image.Dispose(); this.Icon.Dispose(); };
+            Disposed += delegate { timer.Dispose(); chimes.Dispose(); logo.Image?.Dispose(); this.Icon?.Dispose(); };
         }
 
         /// <summary>
