@@ -8,7 +8,7 @@ using System.Windows.Forms;
 namespace VoiceTextNow {
     static class CommandGuide {
         public static readonly string[][] Voice = {
-            new[] { "Voice Text Now", "Starts dictation in the text field that has focus, after the start chime" },
+            new[] { "Voice Text Now", "Starts dictation in the focused text field" },
             new[] { "Stop Voice Text", "Stops dictation and plays the stop chime" },
             new[] { "Voice Comma", "Types ," },
             new[] { "Voice Period", "Types ." },
@@ -16,7 +16,7 @@ namespace VoiceTextNow {
             new[] { "Voice Exclamation Mark", "Types !" },
             new[] { "Voice New Line", "Starts a new line" },
             new[] { "Enter", "Presses Enter, when said on its own" },
-            new[] { "Backspace", "Deletes the last word dictated since Voice Text Now, when said on its own" },
+            new[] { "Backspace", "Deletes the last dictated word, when said on its own" },
             new[] { "Clear Text Now", "Deletes all text in the field, when said on its own" },
         };
 
@@ -60,12 +60,15 @@ namespace VoiceTextNow {
             top = AddTable("VOICE COMMANDS", CommandGuide.Voice, top);
             top = AddTable("KEYBOARD SHORTCUTS", CommandGuide.Shortcuts, top);
             Controls.Add(Heading("CREDITS", top));
-            Controls.Add(new TextBox {
+            var credits = new TextBox {
                 Text = CommandGuide.Licenses(AppDomain.CurrentDomain.BaseDirectory).Replace("\r\n", "\n").Replace("\n", "\r\n"),
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Location = new Point(20, top + 26), Size = new Size(580, 624 - top - 26),
                 Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
                 BackColor = Color.FromArgb(31, 41, 58), ForeColor = Color.FromArgb(169, 185, 206), BorderStyle = BorderStyle.None, Font = new Font("Segoe UI", 9f)
-            });
+            };
+            Controls.Add(credits);
+            // Without this the notices open fully selected, as a focused text box selects all.
+            Shown += delegate { credits.Select(0, 0); };
         }
 
         static Label Heading(string text, int top) {

@@ -91,7 +91,7 @@ namespace VoiceTextNow {
             var menu = new ContextMenuStrip();
             menu.Items.Add("Open Narration Dictation", null, delegate { Show(); WindowState = FormWindowState.Normal; Activate(); });
             menu.Items.Add("Pause / resume microphone", null, delegate { ToggleMicrophone(); });
-            menu.Items.Add("Commands, Shortcuts & Credits", null, delegate { OpenCommandsPage(); });
+            menu.Items.Add("Commands, Shortcuts && Credits", null, delegate { OpenCommandsPage(); });
             menu.Items.Add("Quit", null, delegate { Close(); });
             tray = new NotifyIcon { Icon = Icon, Text = "Narration Dictation · Whisper", ContextMenuStrip = menu, Visible = !previewOnly };
             tray.DoubleClick += delegate { Show(); WindowState = FormWindowState.Normal; Activate(); };
