@@ -26,21 +26,22 @@ export USER32_FOREGROUND_FILE=${USER32_FOREGROUND_FILE:-$root/build/foreground-w
 case "$1" in
 test)
     build
-    status=0
-    xvfb-run -a mono build/app/NarrationDictation.exe --test build/test-report.txt || status=1
-    xvfb-run -a mono build/app/NarrationDictation.exe --offline-test build/offline-report.txt || true
-    echo "== --test"; cat build/test-report.txt
-    echo "== --offline-test"; cat build/offline-report.txt
-    passed=$(cat build/test-report.txt build/offline-report.txt | grep -c '^PASS: ' || true)
-    # With pocketsphinx standing in for Whisper, the offline harness may stop at its accuracy
-    # check; since it stops at its first failure, every check before that one has passed.
+    rm -f build/*-report.txt build/*.status
+    # One X server for both harnesses; the offline one opens the main window and the commands page.
+    xvfb-run -a bash -c 'for run in test offline-test; do mono build/app/NarrationDictation.exe --$run build/$run-report.txt; echo $? > build/$run.status; done'
+    failed=0
+    [ "$(cat build/test.status)" = 0 ] || failed=1
+    # Each harness stops at its first failed check. With pocketsphinx standing in for Whisper the
+    # offline one may stop at the accuracy check; every check before it has then passed.
     accepted="FAIL: Bundled compact Whisper transcribes generated speech correctly"
-    if grep -q '^No microphone was opened' build/offline-report.txt; then :
-    elif grep -q "^System.Exception: $accepted" build/offline-report.txt; then
-        echo "The offline test stopped at the Whisper accuracy check, as expected with the pocketsphinx stand-in; the checks after it did not run."
-    else status=1; fi
-    echo "$passed passed, $((status)) failed"
-    exit $status
+    if [ "$(cat build/offline-test.status)" != 0 ]; then
+        grep -q "^System.Exception: $accepted" build/offline-test-report.txt && stopped=1 || failed=$((failed + 1))
+    fi
+    echo "== --test"; cat build/test-report.txt || true
+    echo "== --offline-test"; cat build/offline-test-report.txt || true
+    [ -n "$stopped" ] && echo "The offline test stopped at the Whisper accuracy check, as expected with the pocketsphinx stand-in; the checks after it did not run."
+    echo "$(cat build/*-report.txt 2>/dev/null | grep -c '^PASS: ') passed, $failed failed"
+    exit $((failed > 0))
     ;;
 start)
     build

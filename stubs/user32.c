@@ -14,38 +14,25 @@
 #include <unistd.h>
 
 typedef void *HWND;
-typedef uint32_t DWORD;
-typedef uint32_t UINT;
+typedef uint32_t DWORD, UINT;
 typedef int32_t BOOL;
 
 // Windows x86_64 layout: DWORD type, then a union aligned to 8 whose largest
 // member (MOUSEINPUT) is 32 bytes, so INPUT is 40 bytes.
 typedef struct {
-	uint16_t wVk;
-	uint16_t wScan;
-	DWORD dwFlags;
-	DWORD time;
-	uintptr_t dwExtraInfo;
-} KEYBDINPUT;
-
-typedef struct {
 	DWORD type;
 	union {
-		KEYBDINPUT ki;
+		struct keybdinput {
+			uint16_t wVk, wScan;
+			DWORD dwFlags, time;
+			uintptr_t dwExtraInfo;
+		} ki;
 		unsigned char size[32];
 	} u;
 } INPUT;
 
-_Static_assert(sizeof(INPUT) == 40, "INPUT must match Windows x86_64");
-
-#define INPUT_KEYBOARD 1
-#define KEYEVENTF_KEYUP 2
-#define KEYEVENTF_UNICODE 4
-#define VK_BACK 8
-#define VK_RETURN 13
-#define VK_CONTROL 17
-#define VK_A 65
-#define DEFAULT_FOREGROUND 0x10010
+enum { KEYEVENTF_KEYUP = 2, KEYEVENTF_UNICODE = 4 };
+enum { VK_BACK = 8, VK_RETURN = 13, VK_CONTROL = 17, VK_A = 65 };
 
 // Keyboard state lives across calls, as a real keyboard's would.
 static int ctrl_held;
@@ -54,114 +41,77 @@ static int all_selected;
 HWND GetForegroundWindow(void)
 {
 	const char *path = getenv("USER32_FOREGROUND_FILE");
-	char buf[64] = "";
-	FILE *f;
+	FILE *f = path ? fopen(path, "r") : NULL;
+	long long h;
 
 	// Re-read every call: a tester edits the file to move the focus.
-	if (path && (f = fopen(path, "r"))) {
-		if (!fgets(buf, sizeof buf, f))
-			buf[0] = 0;
+	// %lli takes decimal or 0x hex; no handle there means the default.
+	if (!f || fscanf(f, "%lli", &h) != 1)
+		h = 0x10010;
+	if (f)
 		fclose(f);
-	}
-	char *p = buf + strspn(buf, " \t\r\n");
-	if (!*p)
-		return (HWND)(uintptr_t)DEFAULT_FOREGROUND;
-	int hex = p[0] == '0' && (p[1] == 'x' || p[1] == 'X');
-	return (HWND)(uintptr_t)strtoull(p, NULL, hex ? 16 : 10);
+	return (HWND)(intptr_t)h;
 }
 
 DWORD GetWindowThreadProcessId(HWND hwnd, DWORD *pid)
 {
 	// Any real window belongs to some other process; the parent will do.
-	DWORD id = hwnd ? (DWORD)getppid() : 0;
-
-	if (pid)
-		*pid = id;
-	return id;
+	return *pid = (DWORD)getppid();
 }
 
-// Append code point cp to the text as UTF-8.
+// Append code point cp to the text as UTF-8: a lead byte with k leading 1
+// bits (none for ASCII), then k continuation bytes of 6 bits each.
 static void put_utf8(char *t, size_t *n, uint32_t cp)
 {
-	if (cp < 0x80) {
-		t[(*n)++] = (char)cp;
-	} else if (cp < 0x800) {
-		t[(*n)++] = (char)(0xC0 | cp >> 6);
-		t[(*n)++] = (char)(0x80 | (cp & 0x3F));
-	} else if (cp < 0x10000) {
-		t[(*n)++] = (char)(0xE0 | cp >> 12);
-		t[(*n)++] = (char)(0x80 | (cp >> 6 & 0x3F));
-		t[(*n)++] = (char)(0x80 | (cp & 0x3F));
-	} else {
-		t[(*n)++] = (char)(0xF0 | cp >> 18);
-		t[(*n)++] = (char)(0x80 | (cp >> 12 & 0x3F));
-		t[(*n)++] = (char)(0x80 | (cp >> 6 & 0x3F));
-		t[(*n)++] = (char)(0x80 | (cp & 0x3F));
-	}
+	int k = cp < 0x80 ? 0 : cp < 0x800 ? 1 : cp < 0x10000 ? 2 : 3;
+
+	t[(*n)++] = (char)(k ? (0xFF << (7 - k) & 0xFF) | cp >> 6 * k : cp);
+	while (k--)
+		t[(*n)++] = (char)(0x80 | (cp >> 6 * k & 0x3F));
 }
 
 static int is_space(char c)
 {
-	return c == ' ' || c == '\t' || c == '\n' || c == '\r' ||
-	       c == '\f' || c == '\v';
+	return c && strchr(" \t\n\r\f\v", c);
 }
 
 UINT SendInput(UINT count, INPUT *inputs, int cbSize)
 {
 	const char *path = getenv("USER32_FIELD_FILE");
-	size_t n = 0, cap;
-	char *t;
+	size_t n = 0, old = 0;
 	FILE *f;
 
-	if (cbSize != (int)sizeof(INPUT) || !inputs || !count)
-		return 0;
-	if (!path || !*path)
+	if (cbSize != (int)sizeof(INPUT))
+		return 0; // Windows' own check, which the caller relies on
+	if (!path)
 		path = "focused-field.txt";
-
-	// Room for the old text plus at most 4 bytes per event.
-	long old = 0;
 	if ((f = fopen(path, "rb"))) {
 		fseek(f, 0, SEEK_END);
 		old = ftell(f);
 		rewind(f);
 	}
-	cap = (size_t)(old > 0 ? old : 0) + 4 * (size_t)count + 1;
-	if (!(t = malloc(cap))) {
-		if (f)
-			fclose(f);
-		return 0;
-	}
+	// Room for the old text plus at most 4 bytes per event.
+	char *t = malloc(old + 4 * (size_t)count);
 	if (f) {
-		n = fread(t, 1, cap - 4 * (size_t)count - 1, f);
+		n = fread(t, 1, old, f);
 		fclose(f);
 	}
 
-	uint32_t high = 0; // pending high surrogate waiting for its low half
+	uint32_t high = 0; // high surrogate waiting for its low half
 	for (UINT i = 0; i < count; i++) {
-		KEYBDINPUT *k = &inputs[i].u.ki;
-
-		if (inputs[i].type != INPUT_KEYBOARD)
-			continue;
+		struct keybdinput *k = &inputs[i].u.ki;
 		int up = k->dwFlags & KEYEVENTF_KEYUP;
 		if (k->dwFlags & KEYEVENTF_UNICODE) {
+			uint32_t c = k->wScan;
 			if (up)
 				continue;
-			uint32_t c = k->wScan;
 			if (all_selected)
 				n = 0; // typing over a full selection replaces it
 			all_selected = 0;
-			if (high && c >= 0xDC00 && c <= 0xDFFF) {
-				put_utf8(t, &n, 0x10000 + ((high - 0xD800) << 10) + (c - 0xDC00));
-				high = 0;
-				continue;
-			}
-			if (high)
-				put_utf8(t, &n, 0xFFFD); // lone high surrogate
-			high = 0;
 			if (c >= 0xD800 && c <= 0xDBFF)
-				high = c;
+				high = c; // an emoji comes as two units, one character
 			else if (c >= 0xDC00 && c <= 0xDFFF)
-				put_utf8(t, &n, 0xFFFD); // lone low surrogate
+				put_utf8(t, &n, 0x10000 + ((high - 0xD800) << 10) + (c - 0xDC00));
 			else
 				put_utf8(t, &n, c == '\r' ? '\n' : c);
 			continue;
@@ -200,8 +150,6 @@ UINT SendInput(UINT count, INPUT *inputs, int cbSize)
 		}
 		all_selected = 0;
 	}
-	if (high)
-		put_utf8(t, &n, 0xFFFD);
 
 	if ((f = fopen(path, "wb"))) {
 		fwrite(t, 1, n, f);

@@ -4,36 +4,23 @@
 
 namespace System.Speech.AudioFormat
 {
+    // Values as in System.Speech, since callers compile them in.
     public enum AudioBitsPerSample
     {
-        Eight = 8,
         Sixteen = 16
     }
 
     public enum AudioChannel
     {
-        Mono = 1,
-        Stereo = 2
+        Mono = 1
     }
 
     public class SpeechAudioFormatInfo
     {
-        // Kept internal: the engines only check that the format is the one flite and
-        // pocketsphinx use (16 kHz, 16-bit, mono).
-        internal readonly int SamplesPerSecond;
-        internal readonly AudioBitsPerSample BitsPerSample;
-        internal readonly AudioChannel Channel;
-
+        // The program only uses 16 kHz 16-bit mono, which is what flite and pocketsphinx use, so
+        // nothing needs to be kept.
         public SpeechAudioFormatInfo(int samplesPerSecond, AudioBitsPerSample bitsPerSample, AudioChannel channel)
         {
-            SamplesPerSecond = samplesPerSecond;
-            BitsPerSample = bitsPerSample;
-            Channel = channel;
-        }
-
-        internal bool Is16kMono16Bit
-        {
-            get { return SamplesPerSecond == 16000 && BitsPerSample == AudioBitsPerSample.Sixteen && Channel == AudioChannel.Mono; }
         }
     }
 }

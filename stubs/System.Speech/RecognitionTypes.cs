@@ -9,23 +9,17 @@ namespace System.Speech.Recognition
 {
     public enum RecognizeMode
     {
-        Single = 0,
         Multiple = 1
     }
 
     public sealed class RecognizerInfo
     {
-        private readonly CultureInfo culture;
-
         internal RecognizerInfo(CultureInfo culture)
         {
-            this.culture = culture;
+            Culture = culture;
         }
 
-        public CultureInfo Culture
-        {
-            get { return culture; }
-        }
+        public CultureInfo Culture { get; private set; }
     }
 
     public class GrammarBuilder
@@ -35,11 +29,14 @@ namespace System.Speech.Recognition
 
         public GrammarBuilder(string phrase)
         {
-            if (phrase == null) throw new ArgumentNullException("phrase");
             Phrase = phrase;
         }
 
-        public CultureInfo Culture { get; set; }
+        // Only the English model exists, so the culture changes nothing.
+        public CultureInfo Culture
+        {
+            set { }
+        }
     }
 
     public class Grammar
@@ -48,31 +45,21 @@ namespace System.Speech.Recognition
 
         public Grammar(GrammarBuilder builder)
         {
-            if (builder == null) throw new ArgumentNullException("builder");
             Phrase = builder.Phrase;
         }
     }
 
     public class RecognizedPhrase
     {
-        private readonly string text;
-        private readonly float confidence;
-
         internal RecognizedPhrase(string text, float confidence)
         {
-            this.text = text;
-            this.confidence = confidence;
+            Text = text;
+            Confidence = confidence;
         }
 
-        public string Text
-        {
-            get { return text; }
-        }
+        public string Text { get; private set; }
 
-        public float Confidence
-        {
-            get { return confidence; }
-        }
+        public float Confidence { get; private set; }
     }
 
     public class RecognitionResult : RecognizedPhrase
@@ -85,17 +72,12 @@ namespace System.Speech.Recognition
 
     public class RecognitionEventArgs : EventArgs
     {
-        private readonly RecognitionResult result;
-
         internal RecognitionEventArgs(RecognitionResult result)
         {
-            this.result = result;
+            Result = result;
         }
 
-        public RecognitionResult Result
-        {
-            get { return result; }
-        }
+        public RecognitionResult Result { get; private set; }
     }
 
     public class SpeechRecognizedEventArgs : RecognitionEventArgs
@@ -108,17 +90,12 @@ namespace System.Speech.Recognition
 
     public class RecognizeCompletedEventArgs : AsyncCompletedEventArgs
     {
-        private readonly bool inputStreamEnded;
-
         internal RecognizeCompletedEventArgs(Exception error, bool cancelled, bool inputStreamEnded)
             : base(error, cancelled, null)
         {
-            this.inputStreamEnded = inputStreamEnded;
+            InputStreamEnded = inputStreamEnded;
         }
 
-        public bool InputStreamEnded
-        {
-            get { return inputStreamEnded; }
-        }
+        public bool InputStreamEnded { get; private set; }
     }
 }
