@@ -20,6 +20,7 @@ build() {
 }
 
 export MONO_PATH=$root/build/stubs LD_LIBRARY_PATH=$root/build/stubs${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
+export ALSA_CONFIG_PATH=/usr/share/alsa/alsa.conf:$root/stubs/asound.conf
 export USER32_FIELD_FILE=${USER32_FIELD_FILE:-$root/build/focused-field.txt}
 export USER32_FOREGROUND_FILE=${USER32_FOREGROUND_FILE:-$root/build/foreground-window.txt}
 
