@@ -121,7 +121,9 @@ namespace System.Speech.Recognition
         // Starts pocketsphinx with a thread copying the input stream to its stdin.
         private Process Start()
         {
-            var info = new ProcessStartInfo("pocketsphinx_continuous", "-infile /dev/stdin -keyphrase \"" + phrase + "\" -vad_threshold 3.0 -time yes")
+            // At the default -vad_threshold of 2.0 the voice detector often misses a phrase that follows
+            // quiet noise, such as the first wake phrase after the microphone starts.
+            var info = new ProcessStartInfo("pocketsphinx_continuous", "-infile /dev/stdin -keyphrase \"" + phrase + "\" -vad_threshold 4.0 -time yes")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
