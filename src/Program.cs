@@ -145,7 +145,7 @@ namespace VoiceTextNow {
                 ReleaseMicrophone("Microphone off");
                 tray.Dispose();
             };
-            Disposed += delegate { timer.Dispose(); chimes.Dispose(); logo.Image?.Dispose(); this.Icon?.Dispose(); };
+            Disposed += delegate { timer.Dispose(); chimes.Dispose(); logo.Image?.Dispose(); this.Icon.Dispose(); };
         }
 
         /// <summary>
