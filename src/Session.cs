@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 
 namespace VoiceTextNow {
     /// <summary>
@@ -63,7 +64,7 @@ namespace VoiceTextNow {
             if (!CheckTarget(target)) return;
             if (score < .35f) { SetNotice("Couldn't understand that phrase. Please repeat"); return; }
             var phrase = text.Trim();
-            if (System.Text.RegularExpressions.Regex.IsMatch(phrase, @"^voice text now[.!?,]*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return;
+            if (Regex.IsMatch(phrase, @"^voice text now[.!?,]*$", RegexOptions.IgnoreCase)) return;
             try {
                 if (command) Command(phrase.ToLowerInvariant());
                 else {
@@ -130,11 +131,8 @@ namespace VoiceTextNow {
         [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
         [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
         [DllImport("user32.dll", SetLastError = true)] static extern uint SendInput(uint count, Input[] inputs, int size);
-        [DllImport("user32.dll", EntryPoint = "RegisterHotKey")] static extern bool RegisterHotKeyNative(IntPtr window, int id, uint modifiers, uint key);
-        [DllImport("user32.dll", EntryPoint = "UnregisterHotKey")] static extern bool UnregisterHotKeyNative(IntPtr window, int id);
-
-        public static bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key) { return RegisterHotKeyNative(window, id, modifiers, key); }
-        public static void UnregisterHotKey(IntPtr window, int id) { UnregisterHotKeyNative(window, id); }
+        [DllImport("user32.dll")] public static extern bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key);
+        [DllImport("user32.dll")] public static extern bool UnregisterHotKey(IntPtr window, int id);
 
         /// <summary>
         /// The foreground window, or zero when it is this app's own window.
