@@ -183,9 +183,7 @@ namespace VoiceTextNow {
             try {
                 deviceList.Items.Clear();
                 foreach (var device in MicrophoneCapture.Devices()) deviceList.Items.Add(device);
-                MicrophoneDevice selected = null;
-                var found = System.Linq.Enumerable.Cast<MicrophoneDevice>(deviceList.Items);
-                selected = System.Linq.Enumerable.FirstOrDefault(found, d => d.Key == preferredDeviceKey);
+                var selected = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Cast<MicrophoneDevice>(deviceList.Items), d => d.Key == preferredDeviceKey);
                 // If the saved device is missing, a placeholder with Id -2 keeps the choice
                 // visible. InitializeMicrophone refuses to start on it.
                 if (selected == null && !string.IsNullOrEmpty(preferredDeviceKey)) {
