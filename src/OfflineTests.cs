@@ -114,23 +114,23 @@ namespace VoiceTextNow {
                 WhisperCommands.Handle(editingSession, "Hello world.", .9f, window);
                 WhisperCommands.Handle(editingSession, "Back space.", .9f, window);
                 WhisperCommands.Handle(editingSession, "friend.", .9f, window);
-                Check(deletions == 1 && edited.ToString() == "Hello friend.",
+                Check(deletions == 1 && edited == "Hello friend.",
                       "Backspace removes the previous dictated word and replacement spacing stays correct", report);
                 // Only two words remain ("Hello friend."), so just two of these three Backspaces
                 // reach the delete action. That takes deletions from 1 to 3, not 4.
                 WhisperCommands.Handle(editingSession, "Backspace.", .9f, window);
                 WhisperCommands.Handle(editingSession, "Backspace.", .9f, window);
                 WhisperCommands.Handle(editingSession, "Backspace.", .9f, window);
-                Check(deletions == 3 && edited.ToString().Length == 0,
+                Check(deletions == 3 && edited.Length == 0,
                       "Repeated Backspace stops at the start of this dictation", report);
                 WhisperCommands.Handle(editingSession, "Please enter your name and press backspace to correct it.", .9f, window);
-                Check(enters == 0 && deletions == 3 && edited.ToString().Contains("enter your name") && edited.ToString().Contains("press backspace"),
+                Check(enters == 0 && deletions == 3 && edited.Contains("enter your name") && edited.Contains("press backspace"),
                       "Ordinary sentences containing command words are dictated normally", report);
                 // The Enter action empties the text, and the next dictation must start with no
                 // leading space.
                 WhisperCommands.Handle(editingSession, "Enter!", .9f, window);
                 WhisperCommands.Handle(editingSession, "Next message.", .9f, window);
-                Check(enters == 1 && edited.ToString() == "Next message.",
+                Check(enters == 1 && edited == "Next message.",
                       "Enter presses the key without typing its name and resets spacing for the next field", report);
                 WhisperCommands.Handle(editingSession, "Enter.", .1f, window);
                 Check(enters == 1, "Weakly recognized Enter does not press a key", report);
@@ -260,9 +260,9 @@ namespace VoiceTextNow {
                 Check(recorded.Count == 1 && recorded[0].Pcm.Length <= 640000,
                       "Continuous speech memory is bounded at 20 seconds", report);
 
-                WhisperResult punctuated = WhisperEngine.Parse(
+                WhisperResult blankAudio = WhisperEngine.Parse(
                     "{\"transcription\":[{\"text\":\"[BLANK_AUDIO]\",\"tokens\":[]}]}");
-                Check(punctuated.Text == "", "Non-speech annotation discarded", report);
+                Check(blankAudio.Text == "", "Non-speech annotation discarded", report);
 
                 string bundled = AppDomain.CurrentDomain.BaseDirectory;
                 string licenses = CommandGuide.Licenses(bundled);
